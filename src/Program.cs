@@ -29,25 +29,28 @@ namespace SetStdAlarms
                 Thread.Sleep(500);
                 hwnd = FindWindow(null, "Часы и сигналы");
             }
-            // Any failure, such as a missing Clock key, stops the remaining alarms and is
+            // A missing Clock key is skipped; any other failure stops the remaining alarms and is
             // swallowed without a message.
             try
             {
                 RegistryKey rkAlarm = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Clock\0");
                 GetAlarmsRegValues(rkAlarm, "0");
+                rkAlarm?.Close();
                 rkAlarm = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Clock\1");
                 GetAlarmsRegValues(rkAlarm, "1");
+                rkAlarm?.Close();
                 rkAlarm = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Clock\2");
                 GetAlarmsRegValues(rkAlarm, "2");
+                rkAlarm?.Close();
             }
             catch{}
         }
         
         private static void GetAlarmsRegValues(RegistryKey rkCurReg, string strAlarmNumber)
         {
-            // A key with no values writes nothing, so the companion keeps its previous settings
-            // for that alarm.
-            if (rkCurReg.ValueCount > 0)
+            // A missing key or one with no values writes nothing, so the companion keeps its
+            // previous settings for that alarm.
+            if (rkCurReg != null && rkCurReg.ValueCount > 0)
             {
                 byte byAlarmOn = 0;
                 ulong ulAlarmTime = 0;
@@ -170,6 +173,7 @@ namespace SetStdAlarms
                     rkAGCClock.SetValue("AGCAlarmTime", strAlarmTime);
                     rkAGCClock.SetValue("AGCAlarmDays", strDaysMask);
                     rkAGCClock.Flush();
+                    rkAGCClock.Close();
                 }
             }
         }

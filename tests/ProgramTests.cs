@@ -80,7 +80,7 @@ namespace SetStdAlarms.Tests
         }
 
         [Fact]
-        public void MissingAlarmKeyStopsTheRest()
+        public void MissingAlarmKeyIsSkipped()
         {
             SetClockAlarm("0", 1, new byte[] { 0x1E, 0x01 }, 0x1F);
             SetClockAlarm("2", 1, new byte[] { 0x1E, 0x01 }, 0x1F);
@@ -88,7 +88,8 @@ namespace SetStdAlarms.Tests
             RunProgramAndClosePanel();
 
             Assert.Equal("04:46", OpenAGCClock("0").GetValue("AGCAlarmTime"));
-            Assert.Null(OpenAGCClock("2"));
+            Assert.Null(OpenAGCClock("1"));
+            Assert.Equal("04:46", OpenAGCClock("2").GetValue("AGCAlarmTime"));
         }
     }
 }
