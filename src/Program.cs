@@ -67,7 +67,7 @@ namespace SetStdAlarms
                     // its variable keeps its default.
                     if (oValue.GetType().Name == "Byte[]")
                     {
-                        byte[] ByteValue = (byte[])rkCurReg.GetValue(strValue);
+                        byte[] ByteValue = (byte[])oValue;
                         // The name is compared after its last backslash, so a name with no
                         // backslash is compared whole.
                         if (strValue.Substring(strValue.LastIndexOf("\\") + 1) == "AlarmFlags")
@@ -76,7 +76,7 @@ namespace SetStdAlarms
                         }
                         else if (strValue.Substring(strValue.LastIndexOf("\\") + 1) == "AlarmDays")
                         {
-                            byDaysMask = (byte)(ByteValue[0]);
+                            byDaysMask = ByteValue[0];
                         }
                         else if (strValue.Substring(strValue.LastIndexOf("\\") + 1) == "AlarmTime")
                         {
